@@ -95,6 +95,12 @@ namespace DraroLio
 
         public Connect() { }
 
+        [ComRegisterFunction]
+        public static void ComRegister(Type type) { Registration.Register(); }
+
+        [ComUnregisterFunction]
+        public static void ComUnregister(Type type) { Registration.Unregister(); }
+
         public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
         {
             app = application;

@@ -351,6 +351,12 @@ namespace DraroLio
             return result;
         }
 
+        /// <summary>The newest add-in build the server offers: {version, url}, or an empty answer.</summary>
+        public Dictionary<string, object> LatestUpdate()
+        {
+            return Send("GET", "/v1/update?client=" + Uri.EscapeDataString(ClientName) + "&version=" + Uri.EscapeDataString(Updater.InstalledVersion), null, 15000);
+        }
+
         public Dictionary<string, object> Features()
         {
             // Any API failure, including network errors, is reported as null instead of thrown.

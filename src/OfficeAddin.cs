@@ -176,7 +176,7 @@ namespace DraroLio
                 {
                     // Office refuses changes while it is busy or a cell is being edited.
                     if (IsBusyOrLocked(ex))
-                        Core.Info(L.T("Hozir hujjatni oʻzgartirib boʻlmaydi - katakni tahrirlayotgan boʻlsangiz tahrirni tugating (Enter), keyin qaytadan uring."));
+                        Core.Info(L.T("Hozir oʻzgartirib boʻlmadi. Katakni tahrirlashni tugating (Enter) yoki varaq himoyasini olib tashlang va qayta urinib koʻring."));
                     else
                         throw;
                 }

@@ -70,7 +70,7 @@ namespace DraroLio
             return n;
         }
 
-        static bool Bounded(string text, string word, int i)
+        internal static bool Bounded(string text, string word, int i)
         {
             // Boundary rule: a side needs a non-word neighbour only when the word itself has a
             // word character at that end; text start and end count as non-word.

@@ -8,9 +8,13 @@ namespace DraroLio;
 internal class WordWindow : IWin32Window
 {
     /// <summary>
-    /// Uses the host process's main window, so dialogs stay modal to the host; the handle may be
-    /// zero if the process has no main window.
+    /// Uses the host process's main window, so dialogs stay modal to the host; where the process
+    /// reports none (Mono always does), the first open form stands for it.
     /// </summary>
-    public WordWindow() { Handle = Process.GetCurrentProcess().MainWindowHandle; }
+    public WordWindow()
+    {
+        Handle = Process.GetCurrentProcess().MainWindowHandle;
+        if (Handle == IntPtr.Zero && Application.OpenForms.Count > 0) Handle = Application.OpenForms[0].Handle;
+    }
     public IntPtr Handle { get; private set; }
 }
