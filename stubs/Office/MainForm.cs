@@ -39,8 +39,8 @@ namespace DraroLio.Stubs.Office
                 tabs.SelectedIndexChanged += (a, b) => { var d = docTabs.FirstOrDefault(p => p.Value == tabs.SelectedTab).Key; if (d != null) word.Activate(d); };
                 word.ActiveChanged += d => { TabPage t; if (docTabs.TryGetValue(d, out t)) tabs.SelectedTab = t; };
             }
-            if (application is X.Application) AddPage("Sheet1", application, new SheetView((X.Application)application));
-            if (application is P.Application) AddPage("Slides", application, new SlideView((P.Application)application));
+            if (application is X.Application) AddPage("Sheet1", ((X.Application)application).ActiveWindow, new SheetView((X.Application)application));
+            if (application is P.Application) AddPage("Slides", ((P.Application)application).ActiveWindow, new SlideView((P.Application)application));
             Load += (a, b) => { host.Start(); BuildRibbon(); };
             FormClosing += (a, b) => host.Stop();
         }
