@@ -585,6 +585,7 @@ namespace DraroLio
                 try { errors = FindErrors(doc, api, deep, out words); }
                 catch (ApiException ex)
                 {
+                    Log.Write("server: " + ex.Status + " " + ex.Message);
                     st.Pane.SetStatus(ex.Message, true);
                     if (ex.IsQuota) Core.ShowApiError(ex, RefreshRibbon);
                     return;

@@ -27,17 +27,20 @@ namespace DraroLio
         {
             // Once per process, whichever host class asks first.
             if (Interlocked.Exchange(ref started, 1) == 1) return;
-            Thread worker = new Thread(delegate()
-            {
-                try { Check(); }
-                catch (Exception ex) { Log.Write("yangilanish: " + ex.Message); }
-            });
+            Thread worker = new Thread(Check);
             worker.IsBackground = true;
             worker.Priority = ThreadPriority.BelowNormal;
             worker.Start();
         }
 
+        /// <summary>One look for a newer build; any failure is only logged.</summary>
         internal static void Check()
+        {
+            try { Download(); }
+            catch (Exception ex) { Log.Write("yangilanish: " + ex.Message); }
+        }
+
+        private static void Download()
         {
             Dictionary<string, object> data = new ApiClient().LatestUpdate();
             object v, u;
@@ -64,8 +67,8 @@ namespace DraroLio
             if (path == null) return;
             try
             {
-                Log.Write("yangilanish ishga tushirildi: " + path);
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+                Log.Write("yangilanish ishga tushirildi: " + path);
             }
             catch (Exception ex) { Log.Write("yangilanish: " + ex.Message); }
             downloaded = null;

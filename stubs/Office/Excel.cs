@@ -93,7 +93,7 @@ namespace DraroLio.Stubs.Office.Excel
         internal readonly Worksheet Sheet;
         internal readonly List<int[]> Blocks;   // each {r1, c1, r2, c2}
 
-        internal Range(Worksheet sheet, int r1, int c1, int r2, int c2) : this(sheet, new List<int[]> { new[] { r1, c1, r2, c2 } }) { }
+        public Range(Worksheet sheet, int r1, int c1, int r2, int c2) : this(sheet, new List<int[]> { new[] { r1, c1, r2, c2 } }) { }
         internal Range(Worksheet sheet, List<int[]> blocks) { Sheet = sheet; Blocks = blocks; }
 
         int[] B { get { return Blocks[0]; } }
