@@ -221,6 +221,8 @@ namespace DraroLio
                     req.ContentLength = payload.Length;
                     using (var rs = req.GetRequestStream()) { rs.Write(payload, 0, payload.Length); }
                 }
+                // A POST without a body still says so; Mono sends no length otherwise (411).
+                else if (method == "POST") req.ContentLength = 0;
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 {
                     // Usage headers are read before the body is parsed, so counters update even

@@ -18,14 +18,7 @@ internal class SettingsForm : Form
     public SettingsForm(bool autoSupported)
     {
         this.autoSupported = autoSupported;
-        Text = "Xato.uz — " + L.T("sozlamalar");
-        Font = Theme.Base;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        StartPosition = FormStartPosition.CenterScreen;
-        AutoScaleMode = AutoScaleMode.Font;
-        ClientSize = new Size(420, 250);
+        Core.Dialog(this, L.T("sozlamalar"), 420, 250);
 
         Label langTitle = new Label { Text = L.T("Interfeys tili"), Left = 16, Top = 16, Width = 380, Font = Theme.Bold, ForeColor = Theme.Ink };
         language.SetBounds(16, 40, 200, 24);

@@ -25,14 +25,7 @@ internal class SpellDialog : Form
     {
         this.doc = doc;
         this.errors = errors;
-        Text = L.T("Imlo tekshiruvi");
-        Font = Theme.Base;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        StartPosition = FormStartPosition.CenterScreen;
-        AutoScaleMode = AutoScaleMode.Font;
-        ClientSize = new Size(560, 300);
+        Core.Dialog(this, L.T("Imlo tekshiruvi"), 560, 300);
 
         Label wordTitle = new Label { Text = L.T("Xato soʻz:"), Left = 16, Top = 12, Width = 340, ForeColor = Theme.Ink, Font = Theme.Bold };
         context.SetBounds(16, 34, 340, 90);

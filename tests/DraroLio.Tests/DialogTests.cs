@@ -41,14 +41,14 @@ namespace DraroLio.Tests
                 Assert.Equal("Hisob", s.Call("GetLabel", "DraroLioUser"));
 
                 var page = new List<string>();
-                Ui.Expect(f => { page.AddRange(Ui.All(f).Select(c => c.Text)); Ui.Click(f, "Hisobdan chiqish"); });
+                Ui.Expect(f => { page.AddRange(Ui.All(f).Select(c => c.Text)); Ui.Click(f, "Premium olish"); Ui.Click(f, "Hisobdan chiqish"); });
                 s.Call("OnAccount", "DraroLioUser");
                 Assert.Contains("Bepul sinov: 7 kun qoldi", page);
                 Assert.Contains("Premium olish", page);
                 Assert.Contains("Versiya 1.0.0", page);
                 Assert.Null(Settings.Token);
                 Assert.Equal("Kirish", s.Call("GetLabel", "DraroLioUser"));
-                Assert.Empty(Ui.Unexpected);
+                Assert.Equal(new string[0], Ui.Unexpected);
             }
         }
 

@@ -102,6 +102,11 @@ namespace DraroLio.Tests
                 Assert.Empty(Word.Marked(d));
                 Assert.Contains("yashaymizz", d.Text);
                 Assert.Equal("Xato topilmadi. 20 ta soʻz tekshirildi.", Ui.Run(() => s.Pane.StatusText));
+                // The pane's clear link.
+                s.Call("OnCheck", "DraroLioCheck");
+                Ui.Run(() => Ui.Click(s.Pane, "Tozalash"));
+                Assert.Empty(Word.Marked(d));
+                Assert.Equal("Belgilar olib tashlandi.", Ui.Run(() => s.Pane.StatusText));
                 // The account line, with today's use.
                 Assert.Contains(Ui.Run(() => Ui.All(s.Pane).Select(c => c.Text).ToList()), t => t.StartsWith("Mehmon: ") && t.EndsWith(" / 10000000 soʻz  •  Kirish"));
             }
@@ -123,7 +128,7 @@ namespace DraroLio.Tests
                     Ui.Click(f, "Oʻtkazib yuborish");
                 }, Ui.Answer(messages));
                 s.Call("OnCheck", "DraroLioCheck");
-                Assert.Equal(new[] { "Imlo tekshiruvi|kitobb|Qolgan xatolar: 2", "shaharr" }, seen);
+                Assert.Equal(new[] { "Xato.uz — Imlo tekshiruvi|kitobb|Qolgan xatolar: 2", "shaharr" }, seen);
                 Assert.Equal("Bu kitob yaxshi. Toshkent shaharr.\r", app.ActiveDocument.Text);
                 Assert.Equal(new[] { "Tekshiruv tugadi. 1 ta soʻz tuzatildi." }, messages);
                 Assert.Empty(Ui.Unexpected);
@@ -160,9 +165,9 @@ namespace DraroLio.Tests
                 s.Call("OnAutoToggle", "DraroLioAuto", true);
                 Assert.True(Settings.AutoCheck);
                 Ui.Run(() => app.Selection.Set(3, 3));
-                Thread.Sleep(800);
+                Thread.Sleep(1200);
                 Ui.Run(() => { d.Range(0, 0).Text = "Bu kitobb "; app.Selection.Set(10, 10); });
-                Thread.Sleep(800);
+                Thread.Sleep(1200);
                 Ui.Run(() => { int i = d.Text.IndexOf("Ikkinchi"); app.Selection.Set(i, i); });
                 Assert.True(Ui.WaitFor(() => Word.Marked(d).SequenceEqual(new[] { "kitobb" })));
                 Assert.Equal(WordDoc.TextMarkColor, d.FormatAt(3).Color);
