@@ -37,12 +37,12 @@ internal class SpellDialog : Form
         left.SetBounds(16, 266, 340, 20);
         left.ForeColor = Theme.Soft;
 
-        replace = Theme.Btn(L.T("Almashtirish"), 374, 34);
-        replaceAll = Theme.Btn(L.T("Hammasini almashtirish"), 374, 68);
-        skip = Theme.Btn(L.T("Oʻtkazib yuborish"), 374, 112);
-        skipAll = Theme.Btn(L.T("Hammasini oʻtkazib yuborish"), 374, 146);
-        learn = Theme.Btn(L.T("Lugʻatga qoʻshish"), 374, 190);
-        close = Theme.Btn(L.T("Yopish"), 374, 258);
+        replace = Theme.Btn(L.T("Almashtirish"), 366, 34, 180);
+        replaceAll = Theme.Btn(L.T("Hammasini almashtirish"), 366, 68, 180);
+        skip = Theme.Btn(L.T("Oʻtkazib yuborish"), 366, 112, 180);
+        skipAll = Theme.Btn(L.T("Hammasini oʻtkazib yuborish"), 366, 146, 180);
+        learn = Theme.Btn(L.T("Lugʻatga qoʻshish"), 366, 190, 180);
+        close = Theme.Btn(L.T("Yopish"), 366, 258, 180);
         replace.Click += (a, b) => Replace(false);
         replaceAll.Click += (a, b) => Replace(true);
         skip.Click += (a, b) => Skip(false);

@@ -67,6 +67,7 @@ namespace DraroLio.Tests
             }
             using (var s = new Session("Word", Word.App("Salom")))
             {
+                s.Call("OnCheck", "DraroLioCheck");
                 Ui.Expect(f =>
                 {
                     Ui.All(f).OfType<ComboBox>().Single().SelectedIndex = 1;
@@ -77,6 +78,7 @@ namespace DraroLio.Tests
                 Assert.Equal("ru", Settings.UiLang);
                 Assert.True(Settings.AutoCheck);
                 Assert.Equal("Проверить", s.Call("GetLabel", "DraroLioCheck"));
+                Assert.NotNull(Ui.Run(() => Ui.Find<Button>(s.Pane, "Проверить орфографию")));
             }
         }
 
