@@ -83,14 +83,14 @@ internal class SpellDialog : Form
             current = e;
             currentRange = range;
             doc.Select(range);
-            Show(e);
+            ShowMistake(e);
             return;
         }
         finished = true;
         Close();
     }
 
-    private void Show(ErrorItem e)
+    private void ShowMistake(ErrorItem e)
     {
         string text = (e.Para.Text ?? string.Empty).TrimEnd('\r', '\u0007', '\n').Replace('\u000B', ' ');
         context.Text = text;
