@@ -139,8 +139,8 @@ namespace DraroLio.Stubs.Office.PowerPoint
         internal void SetSpan(int s, int e) { start = Math.Max(0, Math.Min(s, Frame.Text.Length)); end = Math.Max(start, Math.Min(e, Frame.Text.Length)); }
         internal void MoveFor(int s, int e, int n, int delta)
         {
-            start = start <= s ? start : start >= e ? start + delta : s;
-            end = Math.Max(start, end <= s ? end : end >= e ? end + delta : s + n);
+            start = Word.Range.Move(start, s, e, n, delta, true);
+            end = Math.Max(start, Word.Range.Move(end, s, e, n, delta, false));
         }
         internal int From { get { return start; } }
 

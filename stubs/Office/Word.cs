@@ -148,11 +148,17 @@ namespace DraroLio.Stubs.Office.Word
             if (e > s) Touch();
         }
 
-        internal int ParaStart(int p) { return p <= 0 ? 0 : Text.LastIndexOf('\r', Math.Min(p, text.Length) - 1) + 1; }
+        internal int ParaStart(int p)
+        {
+            int i = Math.Min(p, text.Length) - 1;
+            while (i >= 0 && text[i] != '\r') i--;
+            return i + 1;
+        }
         internal int ParaEnd(int p)
         {
-            int i = p >= text.Length ? -1 : Text.IndexOf('\r', p);
-            return i < 0 ? text.Length : i + 1;
+            int i = Math.Max(p, 0);
+            while (i < text.Length && text[i] != '\r') i++;
+            return Math.Min(i + 1, text.Length);
         }
     }
 
@@ -181,7 +187,8 @@ namespace DraroLio.Stubs.Office.Word
             end = Math.Max(start, Move(end, s, e, n, delta, false));
         }
 
-        static int Move(int p, int s, int e, int n, int delta, bool isStart)
+        /// <summary>Where a live position goes when [s, e) is replaced by n characters (Word and PowerPoint alike).</summary>
+        internal static int Move(int p, int s, int e, int n, int delta, bool isStart)
         {
             if (p <= s) return p;
             if (p >= e) return p + delta;
@@ -329,7 +336,7 @@ namespace DraroLio.Stubs.Office.Word
         public void ClearFormatting() { Font.Clear(); }
 
         static bool Flag(object o) { return o != null && o != Type.Missing && Convert.ToBoolean(o); }
-        static bool WordChar(Document d, int i) { return i >= 0 && i < d.Length && char.IsLetterOrDigit(d.Text[i]); }
+        static bool WordChar(string text, int i) { return i >= 0 && i < text.Length && char.IsLetterOrDigit(text[i]); }
 
         /// <summary>Searches forward inside the range only. Replace 0 moves the range onto the first
         /// match; Replace 2 replaces every match (or, with an empty text, changes formatting only).</summary>
@@ -363,7 +370,7 @@ namespace DraroLio.Stubs.Office.Word
                 for (int i = text.IndexOf(what, s, cmp); i >= 0 && i + what.Length <= e; i = text.IndexOf(what, i + 1, cmp))
                 {
                     int j = i + what.Length;
-                    if (Flag(MatchWholeWord) && (WordChar(d, i - 1) || WordChar(d, j))) continue;
+                    if (Flag(MatchWholeWord) && (WordChar(text, i - 1) || WordChar(text, j))) continue;
                     if (format && Enumerable.Range(i, what.Length).Any(k => !Font.Meets(d.FormatAt(k)))) continue;
                     found.Add(new KeyValuePair<int, int>(i, j));
                     i = j - 1;
