@@ -14,6 +14,8 @@ namespace DraroLio
     // =======================================================================
     internal static partial class Core
     {
+        internal const string Brand = "Xato.uz";
+
         /// <summary>
         /// Guards Safe against re-entry. It is a plain field with no locking, so it only works
         /// because every caller runs on the one UI thread.

@@ -24,7 +24,7 @@ namespace DraroLio
 
         internal static Form Dialog(Form f, string title, int width, int height)
         {
-            f.Text = "Xato.uz — " + title;
+            f.Text = Brand + " — " + title;
             f.Font = Theme.Base;
             f.BackColor = Color.White;
             f.FormBorderStyle = FormBorderStyle.FixedDialog;

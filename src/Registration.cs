@@ -51,7 +51,7 @@ namespace DraroLio
             for (int i = 0; i < Hosts.Length; i++)
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(OfficeKey + Hosts[i] + @"\Addins\" + Parts[i].Item2))
                 {
-                    k.SetValue("FriendlyName", "Xato.uz");
+                    k.SetValue("FriendlyName", Core.Brand);
                     k.SetValue("Description", "Oʻzbek imlosi, lotin–kirill va tarjima");
                     k.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
                 }

@@ -115,7 +115,7 @@ internal class SpellDialog : Form
         if (current == null || suggestions.SelectedIndex < 0) return;
         string with = current.Suggestions[suggestions.SelectedIndex];
         string word = current.Word;
-        using (doc.UndoGroup(L.T("Xato.uz: imlo")))
+        using (doc.UndoGroup(L.T(Core.Brand + ": imlo")))
         {
             ReplaceOne(current, currentRange, with);
             if (all)

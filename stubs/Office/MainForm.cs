@@ -223,9 +223,12 @@ namespace DraroLio.Stubs.Office
             rendering = true;
             try
             {
-                string t = Display(doc.Text);
-                if (Text != t) Text = t;
-                SelectAll();
+                // Laid out afresh each time, as Mono can misplace the marks of lines typed into,
+                // and Select, as SelectAll selects nothing while the caret is at the end. The last
+                // paragraph mark is not shown, so the caret can't pass it.
+                Text = "";
+                Text = Display(doc.Length > 0 ? doc.Text.Remove(doc.Length - 1) : "");
+                Select(0, TextLength);
                 SelectionColor = Color.Black;
                 SelectionFont = Font;
                 under = under ?? new Font(Font, FontStyle.Underline);

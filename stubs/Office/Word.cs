@@ -264,9 +264,9 @@ namespace DraroLio.Stubs.Office.Word
 
         public void Set(int s, int e)
         {
-            // The caret never goes past the last paragraph mark.
-            s = Math.Min(s, Math.Max(0, Doc.Length - 1));
-            range.SetSpan(s, Math.Max(s, e));
+            // The caret never goes past the last paragraph mark: placed there, it stands just before it.
+            int last = Math.Max(0, Doc.Length - 1);
+            range.SetSpan(Math.Min(s, last), e > s ? e : Math.Min(s, last));
             if (Moved != null) Moved();
         }
 

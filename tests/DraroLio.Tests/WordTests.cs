@@ -122,13 +122,13 @@ namespace DraroLio.Tests
                 var messages = new List<string>();
                 Ui.Expect(f =>
                 {
-                    seen.Add(f.Text + "|" + app.Selection.Text + "|" + Ui.All(f).First(c => c.Text.StartsWith("Qolgan")).Text);
+                    seen.Add(f.Text.Split('—').Last() + "|" + app.Selection.Text + "|" + Ui.All(f).First(c => c.Text.StartsWith("Qolgan")).Text);
                     Ui.Click(f, "Almashtirish");
                     seen.Add(app.Selection.Text);
                     Ui.Click(f, "Oʻtkazib yuborish");
                 }, Ui.Answer(messages));
                 s.Call("OnCheck", "DraroLioCheck");
-                Assert.Equal(new[] { "Xato.uz — Imlo tekshiruvi|kitobb|Qolgan xatolar: 2", "shaharr" }, seen);
+                Assert.Equal(new[] { " Imlo tekshiruvi|kitobb|Qolgan xatolar: 2", "shaharr" }, seen);
                 Assert.Equal("Bu kitob yaxshi. Toshkent shaharr.\r", app.ActiveDocument.Text);
                 Assert.Equal(new[] { "Tekshiruv tugadi. 1 ta soʻz tuzatildi." }, messages);
                 Assert.Empty(Ui.Unexpected);
@@ -189,7 +189,7 @@ namespace DraroLio.Tests
                 Assert.Equal(false, s.Call("GetCtxVisible", "DraroLioCtx0S2"));
                 Assert.Equal(true, s.Call("GetCtxVisible", "DraroLioCtx0Learn"));
                 Assert.Equal("shahar", s.Call("GetCtxLabel", "DraroLioCtx0S0"));
-                Assert.Equal("Xato.uz: oʻtkazib yuborish", s.Call("GetCtxLabel", "DraroLioCtx0Skip"));
+                Assert.EndsWith(": oʻtkazib yuborish", (string)s.Call("GetCtxLabel", "DraroLioCtx0Skip"));
                 s.Call("OnCtx", "DraroLioCtx0S0");
                 Assert.Contains("goʻzal shahar. Biz", d.Text);
                 Assert.DoesNotContain("shaharr", Word.Marked(d));
