@@ -187,7 +187,7 @@ namespace DraroLio
                     {
                         g.DrawImage(src, 0, 0, src.Width, src.Height);
                     }
-                    return PictureConverter.ToPicture(flat);
+                    using (flat) return PictureConverter.ToPicture(flat);
                 }
             }
             catch

@@ -74,8 +74,8 @@ internal static class Background
                 throw new OperationCanceledException();
             }
         }
-        // Rethrowing with "throw error" resets the stack trace to this line.
-        if (error != null) throw error;
+        // Rethrown with the stack trace it had on the worker thread.
+        if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
         return result;
     }
 }

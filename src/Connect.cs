@@ -120,6 +120,8 @@ namespace DraroLio
             live = new LiveCheck(app);
             live.Notice += ShowNotice;
             live.Marked += OnLiveMarked;
+            // Loaded after Word started, the add-in gets no OnStartupComplete.
+            if (connectMode == ext_ConnectMode.AfterStartup) OnStartupComplete(ref custom);
         }
 
         // A live check marked the document the pane shows: the pane's list is now out of date.
@@ -142,6 +144,8 @@ namespace DraroLio
 
         public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom)
         {
+            // Unloaded by the user, the add-in gets no OnBeginShutdown.
+            if (removeMode == ext_DisconnectMode.UserClosed) OnBeginShutdown(ref custom);
             // The timer is stopped before the references are dropped, so OnTimer cannot fire after
             // app has been set to null.
             try { if (timer != null) { timer.Stop(); timer.Dispose(); } } catch { }
@@ -620,7 +624,7 @@ namespace DraroLio
                     });
                 // st.Errors is replaced by a new list here. ForgetInPanes and SkipError read it
                 // later, and OnBeginShutdown uses it to decide whether marks must be cleared.
-                st.Errors = errors.Where(e => !e.Done).ToList();
+                st.Errors = errors.Take(MaxMarks).Where(e => !e.Done).ToList();
                 st.Pane.ShowErrors(st.Errors, words);
 
                 string accountWord = Core.AccountText(api);

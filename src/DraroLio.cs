@@ -292,12 +292,10 @@ namespace DraroLio
         {
             var cur = new List<string>();
             int size = 0;
-            foreach (var t0 in texts)
+            foreach (var t in texts)
             {
-                // Each entry is cut to its first 50000 chars before sizing, so one entry never
-                // goes past MaxChunkChars (200000) on its own and a chunk always holds at least
-                // one entry.
-                var t = t0.Length > 50000 ? t0.Substring(0, 50000) : t0;   // bitta yozuv 50k belgidan oshmaydi
+                // Entries are sent whole, as their results replace them: a chunk always holds at
+                // least one entry, so an entry over MaxChunkChars (200000) goes out alone.
                 // A chunk closes before the entry that would push it over 200000 chars or 2000
                 // items; with three 80000-char texts the chunks are [80000, 80000] and [80000].
                 if (cur.Count > 0 && (size + t.Length > MaxChunkChars || cur.Count >= MaxChunkItems))

@@ -18,16 +18,24 @@ namespace DraroLio
         public const string ClsId = "D9D7DA89-899E-42DB-9D73-AA1020AD95FF";
 
         OfficeAddin a;
+        object factory;
         public ExcelConnect() { }   // must be public for RegAsm.exe /codebase
 
         public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
         {
             // Everything else hangs off this instance. Until it exists, the ribbon getters return
-            // empty values and the setup callbacks do nothing.
+            // empty values and the setup callbacks only keep the factory for it.
             a = new OfficeAddin(application, new ExcelHost(application));
+            a.SetFactory(factory);
+            // Loaded after the host started, the add-in gets no OnStartupComplete.
+            if (connectMode == ext_ConnectMode.AfterStartup) OnStartupComplete(ref custom);
         }
 
-        public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom) { }
+        public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom)
+        {
+            // Unloaded by the user, the add-in gets no OnBeginShutdown.
+            if (removeMode == ext_DisconnectMode.UserClosed) OnBeginShutdown(ref custom);
+        }
         public void OnAddInsUpdate(ref Array custom) { }
 
         public void OnStartupComplete(ref Array custom)
@@ -42,10 +50,11 @@ namespace DraroLio
 
         /// <summary>
         /// Office may call this before or after OnConnection. A factory that arrives before
-        /// connection is lost.
+        /// connection is kept and handed on there.
         /// </summary>
         public void CTPFactoryAvailable(object factory)
         {
+            this.factory = factory;
             if (a != null) a.SetFactory(factory);
         }
 

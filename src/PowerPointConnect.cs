@@ -19,6 +19,7 @@ public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExten
     /// </summary>
     public const string ClsId = "6DF06302-0DD1-484C-982F-2FECDAAEF5EE";
     private OfficeAddin a;
+    private object factory;
 
     public void OnConnection(object application, Interop.ext_ConnectMode connectMode,
         object addInInst, ref Array custom)
@@ -26,9 +27,16 @@ public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExten
         // Everything else checks the field for null because Office may invoke callbacks before or
         // without a successful connection.
         a = new OfficeAddin(application, new PowerPointHost(application));
+        a.SetFactory(factory);
+        // Loaded after the host started, the add-in gets no OnStartupComplete.
+        if (connectMode == Interop.ext_ConnectMode.AfterStartup) OnStartupComplete(ref custom);
     }
 
-    public void OnDisconnection(Interop.ext_DisconnectMode removeMode, ref Array custom) { }
+    public void OnDisconnection(Interop.ext_DisconnectMode removeMode, ref Array custom)
+    {
+        // Unloaded by the user, the add-in gets no OnBeginShutdown.
+        if (removeMode == Interop.ext_DisconnectMode.UserClosed) OnBeginShutdown(ref custom);
+    }
     public void OnAddInsUpdate(ref Array custom) { }
     /// <summary>
     /// Startup work waits for this event, which comes after the host has finished loading.
@@ -39,7 +47,7 @@ public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExten
     /// Office calls this once it is able to create task panes; the side pane is built only after
     /// the factory has been handed over.
     /// </summary>
-    public void CTPFactoryAvailable(object factory) { if (a != null) a.SetFactory(factory); }
+    public void CTPFactoryAvailable(object factory) { this.factory = factory; if (a != null) a.SetFactory(factory); }
 
     /// <summary>
     /// Every callback named in this XML (OnRibbonLoad, GetLabel, OnCheck and the rest) has to exist

@@ -159,7 +159,7 @@ public class SidePane : UserControl
         list.SuspendLayout();
         // Removed controls are disposed explicitly because Controls.Clear does not free their
         // handles.
-        foreach (Control c in list.Controls) c.Dispose();
+        foreach (Control c in list.Controls.Cast<Control>().ToList()) c.Dispose();
         list.Controls.Clear();
         cards.Clear();
         foreach (ErrorItem e in items.Take(MaxCards))
@@ -191,7 +191,7 @@ public class SidePane : UserControl
         // Errors marked Done are no longer counted, even though they stay in the list.
         int shown = errors.Count(x => !x.Done);
         if (shown == 0)
-            SetStatus(lastWords > 0
+            SetStatus(errors.Count == 0 && lastWords > 0
                 ? L.F("Xato topilmadi. {0} ta soʻz tekshirildi.", lastWords)
                 : L.T("Hamma xatolar koʻrib chiqildi."));
         else

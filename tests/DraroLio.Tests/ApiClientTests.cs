@@ -35,6 +35,10 @@ namespace DraroLio.Tests
             var api = new ApiClient();
             Assert.Equal(new List<string> { "Ўзбекистон гўзал шаҳар", "эрталаб" }, api.TransliterateBatch(new[] { "Oʻzbekiston goʻzal shahar", "ertalab" }, "cyrillic"));
             Assert.Equal(new List<string> { "Yozda choy" }, api.TransliterateBatch(new[] { "Ёзда чой" }, "latin"));
+            // A text over 50000 characters comes back whole.
+            var longText = api.TransliterateBatch(new[] { string.Concat(Enumerable.Repeat("ertalab ", 7500)) }, "cyrillic").Single();
+            Assert.Equal(60000, longText.Length);
+            Assert.EndsWith("эрталаб ", longText);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using DraroLio.Stubs.Office;
 using Microsoft.Win32;
 using Xunit;
@@ -28,6 +29,22 @@ namespace DraroLio.Tests
                 {
                     Assert.IsType<Connect>(s.Addin);
                     Assert.IsType<SidePane>(ComRegistry.Create("DraroLio.TaskPane"));
+                    // Loaded later, from the add-ins dialog: Word's add-in still starts its timer,
+                    // and Excel's keeps a factory handed over before the connection.
+                    Array custom = new object[0];
+                    var ribbon = new RibbonUI();
+                    bool invalidated = false;
+                    ribbon.Invalidated += () => invalidated = true;
+                    var word = new Connect();
+                    Ui.Run(() => { word.OnConnection(Word.App(Sample), Interop.ext_ConnectMode.AfterStartup, null, ref custom); word.OnRibbonLoad(ribbon); });
+                    Assert.True(Ui.WaitFor(() => invalidated));
+                    Ui.Run(() => word.OnDisconnection(Interop.ext_DisconnectMode.UserClosed, ref custom));
+                    var excel = new ExcelConnect();
+                    var factory = new TaskPaneFactory();
+                    var sheet = new Stubs.Office.Excel.Application();
+                    sheet.Open("kitobb");
+                    Ui.Run(() => { excel.CTPFactoryAvailable(factory); excel.OnConnection(sheet, Interop.ext_ConnectMode.AfterStartup, null, ref custom); excel.OnCheck(new RibbonControl("DraroLioCheck")); });
+                    Assert.Single(factory.Panes);
                 }
             }
             finally { ComRegistry.Register(typeof(Connect).Assembly.Location, true); }
@@ -69,9 +86,11 @@ namespace DraroLio.Tests
                 Assert.Equal(WordDoc.TextMarkColor, d.FormatAt(d.Text.IndexOf("shaharr")).Color);
                 Assert.False(d.ShowSpellingErrors);
                 Assert.True(d.Saved);
-                // With a selection, only what it covers.
+                // With a selection, only what it covers; the earlier cards are all let go.
+                var before = Ui.Run(() => Ui.All(s.Pane).OfType<LinkLabel>().Where(l => l.Font.Strikeout).ToList());
                 Ui.Run(() => app.Selection.Set(d.Text.IndexOf("Toshkent"), d.Text.Length - 1));
                 s.Call("OnCheck", "DraroLioCheck");
+                Assert.All(before, l => Assert.True(l.IsDisposed));
                 Assert.Equal(new[] { "shaharr", "yashaymizz" }, s.Cards);
                 Assert.Equal(new[] { "shaharr", "yashaymizz" }, Word.Marked(d));
             }
@@ -101,7 +120,7 @@ namespace DraroLio.Tests
                 Assert.Empty(s.Cards);
                 Assert.Empty(Word.Marked(d));
                 Assert.Contains("yashaymizz", d.Text);
-                Assert.Equal("Xato topilmadi. 20 ta soʻz tekshirildi.", Ui.Run(() => s.Pane.StatusText));
+                Assert.Equal("Hamma xatolar koʻrib chiqildi.", Ui.Run(() => s.Pane.StatusText));
                 // The pane's clear link.
                 s.Call("OnCheck", "DraroLioCheck");
                 Ui.Run(() => Ui.Click(s.Pane, "Tozalash"));
