@@ -489,13 +489,12 @@ namespace DraroLio
                     var both = Background.Run(L.T("Sunʼiy intellekt tekshirmoqda… (bir daqiqagacha)"),
                         () =>
                         {
-                            int plan;
+                            int count;
                             // The plain check runs first and supplies the word count; only after
                             // it does the deep check run. Both use the same paragraph texts, so
                             // their per-paragraph lists line up by index.
-                            var plain = api.CheckBatch(texts, dict, out plan, 20000);
-                            List<List<SpellError>> deepDone = api.DeepCheck(texts);
-                            return Tuple.Create(plain, deepDone, plan);
+                            var plain = api.CheckBatch(texts, dict, out count, 20000);
+                            return Tuple.Create(plain, api.DeepCheck(texts), count);
                         });
                     perPara = both.Item1;
                     deepPerPara = both.Item2;

@@ -325,10 +325,10 @@ namespace DraroLio
         {
             // Each element of "results" is the error list for one text, and an empty list still
             // adds an entry so positions stay aligned.
-            foreach (var usage in (System.Collections.IEnumerable)data["results"])
+            foreach (var textErrors in (System.Collections.IEnumerable)data["results"])
             {
                 var list = new List<SpellError>();
-                foreach (Dictionary<string, object> e in (System.Collections.IEnumerable)usage)
+                foreach (Dictionary<string, object> e in (System.Collections.IEnumerable)textErrors)
                 {
                     var err = new SpellError { Start = Convert.ToInt32(e["start"]), End = Convert.ToInt32(e["end"]), Word = Convert.ToString(e["word"]) };
                     foreach (var s in (System.Collections.IEnumerable)e["suggestions"]) err.Suggestions.Add(Convert.ToString(s));

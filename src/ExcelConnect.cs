@@ -17,7 +17,7 @@ namespace DraroLio
         /// <summary>The add-in class's registered CLSID.</summary>
         public const string ClsId = "D9D7DA89-899E-42DB-9D73-AA1020AD95FF";
 
-        OfficeAddin a;
+        OfficeAddin addin;
         object factory;
         public ExcelConnect() { }   // must be public for RegAsm.exe /codebase
 
@@ -25,8 +25,8 @@ namespace DraroLio
         {
             // Everything else hangs off this instance. Until it exists, the ribbon getters return
             // empty values and the setup callbacks only keep the factory for it.
-            a = new OfficeAddin(application, new ExcelHost(application));
-            a.SetFactory(factory);
+            addin = new OfficeAddin(application, new ExcelHost(application));
+            addin.SetFactory(factory);
             // Loaded after the host started, the add-in gets no OnStartupComplete.
             if (connectMode == ext_ConnectMode.AfterStartup) OnStartupComplete(ref custom);
         }
@@ -40,12 +40,12 @@ namespace DraroLio
 
         public void OnStartupComplete(ref Array custom)
         {
-            if (a != null) a.Startup();
+            if (addin != null) addin.Startup();
         }
 
         public void OnBeginShutdown(ref Array custom)
         {
-            if (a != null) a.Shutdown();
+            if (addin != null) addin.Shutdown();
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace DraroLio
         public void CTPFactoryAvailable(object factory)
         {
             this.factory = factory;
-            if (a != null) a.SetFactory(factory);
+            if (addin != null) addin.SetFactory(factory);
         }
 
         public string GetCustomUI(string ribbonID)
@@ -65,28 +65,28 @@ namespace DraroLio
 
         public void OnRibbonLoad(object ribbonUI)
         {
-            if (a != null) a.SetRibbon(ribbonUI);
+            if (addin != null) addin.SetRibbon(ribbonUI);
         }
 
         /// <summary>
         /// Office can query the ribbon before OnConnection has run, so these return empty instead
         /// of throwing.
         /// </summary>
-        public string GetLabel(object control) { return a == null ? string.Empty : a.GetLabel(control); }
-        public string GetScreentip(object control) { return a == null ? string.Empty : a.GetScreentip(control); }
-        public string GetSupertip(object control) { return a == null ? string.Empty : a.GetSupertip(control); }
-        public object GetImage(object control) { return a == null ? null : a.GetImage(control); }
+        public string GetLabel(object control) { return addin == null ? string.Empty : addin.GetLabel(control); }
+        public string GetScreentip(object control) { return addin == null ? string.Empty : addin.GetScreentip(control); }
+        public string GetSupertip(object control) { return addin == null ? string.Empty : addin.GetSupertip(control); }
+        public object GetImage(object control) { return addin == null ? null : addin.GetImage(control); }
 
         /// <summary>
         /// Commands assume OnConnection has already run. Unlike the getters, they have no null
         /// guard.
         /// </summary>
-        public void OnCheck(object control) { a.Check(); }
-        public void OnLatin(object control) { a.Translit("latin"); }
-        public void OnCyrillic(object control) { a.Translit("cyrillic"); }
-        public void OnTranslate(object control) { a.Translate(Tag(control)); }
-        public void OnAccount(object control) { a.Account(); }
-        public void OnSettings(object control) { a.Settings_(); }
+        public void OnCheck(object control) { addin.Check(); }
+        public void OnLatin(object control) { addin.Translit("latin"); }
+        public void OnCyrillic(object control) { addin.Translit("cyrillic"); }
+        public void OnTranslate(object control) { addin.Translate(Tag(control)); }
+        public void OnAccount(object control) { addin.Account(); }
+        public void OnSettings(object control) { addin.OpenSettings(); }
 
         /// <summary>Reads a button's Tag (the translation target). Falls back to English.</summary>
         internal static string Tag(object control)

@@ -315,23 +315,23 @@ namespace DraroLio
 
                 if (d.Error != null)
                 {
-                    ApiException api = d.Error as ApiException;
-                    if (api != null && api.IsQuota)
+                    ApiException apiError = d.Error as ApiException;
+                    if (apiError != null && apiError.IsQuota)
                     {
                         // A server that has stopped says so in every answer: stop checking for a while.
                         pausedUntil = DateTime.Now.AddMinutes(30);
-                        Log.Write("yozish paytida tekshirish to'xtatildi: " + api.Message);
+                        Log.Write("yozish paytida tekshirish to'xtatildi: " + apiError.Message);
                         if (!quotaNotified && Notice != null)
                         {
                             quotaNotified = true;
-                            Notice(api.Message);
+                            Notice(apiError.Message);
                         }
                     }
                     else
                     {
                         // Other failures pause for 60 seconds after a network error and 20 seconds
                         // after anything else.
-                        pausedUntil = DateTime.Now.AddSeconds(api != null && api.IsNetwork ? 60 : 20);
+                        pausedUntil = DateTime.Now.AddSeconds(apiError != null && apiError.IsNetwork ? 60 : 20);
                         if (errorsLogged++ < 20) Log.Write("yozish paytida tekshirish: " + d.Error.Message);
                     }
                     continue;
@@ -392,19 +392,19 @@ namespace DraroLio
                 : null;
 
             // Was the same result already left here? Then no rebuild (it would revert the squiggles).
-            string mark = Key(doc) + ":" + start + ":" + text;
+            string place = Key(doc) + ":" + start + ":" + text;
             // A signature of start, end and first letter of the kind per mark; for example
             // 3-7s;12-15g for two marks.
-            string key = string.Join(";", desired.Select(e => e.Start + "-" + e.End + e.Kind[0]));
+            string signature = string.Join(";", desired.Select(e => e.Start + "-" + e.End + e.Kind[0]));
             string old;
-            if (applied.TryGetValue(mark, out old) && old == key) return;
+            if (applied.TryGetValue(place, out old) && old == signature) return;
             // Cleared whole at the limit, which at worst causes one redraw of paragraphs already
             // marked.
             if (applied.Count >= AppliedMax) applied.Clear();
 
             var w = new WordDoc(app, doc);
             // No change fits: do not change anything at all, not even the saved condition.
-            if (desired.Count == 0 && !w.HasMarks(range)) { applied[mark] = key; return; }
+            if (desired.Count == 0 && !w.HasMarks(range)) { applied[place] = signature; return; }
 
             // Rewriting the document must not change whether the document counts as saved.
             w.KeepSavedState(() =>
@@ -424,7 +424,7 @@ namespace DraroLio
                 }
             });
             // Recorded only after drawing, so a redraw that threw is tried again later.
-            applied[mark] = key;
+            applied[place] = signature;
             if (desired.Count > 0 && Marked != null) { try { Marked(doc); } catch { } }
 
             // The red wavy lines of the spelling check are hidden once, so that the two do not show the same mistake.

@@ -196,7 +196,7 @@ namespace DraroLio
 
         public void Account() { Safe(() => Core.Account(RefreshRibbon)); }
 
-        public void Settings_()
+        public void OpenSettings()
         {
             Safe(() =>
             {

@@ -100,10 +100,10 @@ namespace DraroLio
             try { if (sel != null && Convert.ToDouble(Com.Get(sel, "CountLarge")) > 1) range = sel; } catch { }
             if (range == null) range = Com.Get(sheet, "UsedRange");
             var list = new List<object>();
-            object a = Com.Get(range, "Areas");
+            object areas = Com.Get(range, "Areas");
             // Areas are 1-based in COM; each contiguous block of a multi-area selection is read
             // separately.
-            for (int i = Com.Int(a, "Count"), n = 1; n <= i; n++) list.Add(Com.Get(a, "Item", n));
+            for (int n = Com.Int(areas, "Count"), i = 1; i <= n; i++) list.Add(Com.Get(areas, "Item", i));
             return list;
         }
 

@@ -18,7 +18,7 @@ public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExten
     /// this constant.
     /// </summary>
     public const string ClsId = "6DF06302-0DD1-484C-982F-2FECDAAEF5EE";
-    private OfficeAddin a;
+    private OfficeAddin addin;
     private object factory;
 
     public void OnConnection(object application, Interop.ext_ConnectMode connectMode,
@@ -26,8 +26,8 @@ public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExten
     {
         // Everything else checks the field for null because Office may invoke callbacks before or
         // without a successful connection.
-        a = new OfficeAddin(application, new PowerPointHost(application));
-        a.SetFactory(factory);
+        addin = new OfficeAddin(application, new PowerPointHost(application));
+        addin.SetFactory(factory);
         // Loaded after the host started, the add-in gets no OnStartupComplete.
         if (connectMode == Interop.ext_ConnectMode.AfterStartup) OnStartupComplete(ref custom);
     }
@@ -41,13 +41,13 @@ public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExten
     /// <summary>
     /// Startup work waits for this event, which comes after the host has finished loading.
     /// </summary>
-    public void OnStartupComplete(ref Array custom) { if (a != null) a.Startup(); }
-    public void OnBeginShutdown(ref Array custom) { if (a != null) a.Shutdown(); }
+    public void OnStartupComplete(ref Array custom) { if (addin != null) addin.Startup(); }
+    public void OnBeginShutdown(ref Array custom) { if (addin != null) addin.Shutdown(); }
     /// <summary>
     /// Office calls this once it is able to create task panes; the side pane is built only after
     /// the factory has been handed over.
     /// </summary>
-    public void CTPFactoryAvailable(object factory) { this.factory = factory; if (a != null) a.SetFactory(factory); }
+    public void CTPFactoryAvailable(object factory) { this.factory = factory; if (addin != null) addin.SetFactory(factory); }
 
     /// <summary>
     /// Every callback named in this XML (OnRibbonLoad, GetLabel, OnCheck and the rest) has to exist
@@ -100,24 +100,24 @@ public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExten
 
     public void OnRibbonLoad(object ribbonUI)
     {
-        if (a != null) a.SetRibbon(ribbonUI);
+        if (addin != null) addin.SetRibbon(ribbonUI);
     }
 
-    public string GetLabel(object control) { return a == null ? string.Empty : a.GetLabel(control); }
-    public string GetScreentip(object control) { return a == null ? string.Empty : a.GetScreentip(control); }
-    public string GetSupertip(object control) { return a == null ? string.Empty : a.GetSupertip(control); }
-    public object GetImage(object control) { return a == null ? null : a.GetImage(control); }
+    public string GetLabel(object control) { return addin == null ? string.Empty : addin.GetLabel(control); }
+    public string GetScreentip(object control) { return addin == null ? string.Empty : addin.GetScreentip(control); }
+    public string GetSupertip(object control) { return addin == null ? string.Empty : addin.GetSupertip(control); }
+    public object GetImage(object control) { return addin == null ? null : addin.GetImage(control); }
 
     /// <summary>
     /// These handlers do not check for null, so a ribbon click before OnConnection would throw.
     /// </summary>
-    public void OnCheck(object control) { a.Check(); }
-    public void OnLatin(object control) { a.Translit("latin"); }
-    public void OnCyrillic(object control) { a.Translit("cyrillic"); }
+    public void OnCheck(object control) { addin.Check(); }
+    public void OnLatin(object control) { addin.Translit("latin"); }
+    public void OnCyrillic(object control) { addin.Translit("cyrillic"); }
     /// <summary>
     /// Each translate button's tag holds the target language code that Translate receives.
     /// </summary>
-    public void OnTranslate(object control) { a.Translate(ExcelConnect.Tag(control)); }
-    public void OnAccount(object control) { a.Account(); }
-    public void OnSettings(object control) { a.Settings_(); }
+    public void OnTranslate(object control) { addin.Translate(ExcelConnect.Tag(control)); }
+    public void OnAccount(object control) { addin.Account(); }
+    public void OnSettings(object control) { addin.OpenSettings(); }
 }

@@ -36,9 +36,9 @@ namespace DraroLio
         public object Scope(out bool isSelection)
         {
             object sel = Com.Get(App, "Selection");
-            int a = Com.Int(sel, "Start");
-            int b = Com.Int(sel, "End");
-            isSelection = b > a;
+            int start = Com.Int(sel, "Start");
+            int end = Com.Int(sel, "End");
+            isSelection = end > start;
             return isSelection ? Com.Get(sel, "Range") : Com.Get(Doc, "Content");
         }
 
@@ -74,9 +74,9 @@ namespace DraroLio
         {
             // Boundary rule: a side needs a non-word neighbour only when the word itself has a
             // word character at that end; text start and end count as non-word.
-            bool a = !IsWordChar(word, 0) || !IsWordChar(text, i - 1);
-            bool t = !IsWordChar(word, word.Length - 1) || !IsWordChar(text, i + word.Length);
-            return a && t;
+            bool startBounded = !IsWordChar(word, 0) || !IsWordChar(text, i - 1);
+            bool endBounded = !IsWordChar(word, word.Length - 1) || !IsWordChar(text, i + word.Length);
+            return startBounded && endBounded;
         }
 
         static bool AllLetters(string w)
@@ -361,23 +361,22 @@ namespace DraroLio
         public List<ParaRef> TranslationSegments(object scope, bool isSelection)
         {
             var list = new List<ParaRef>();
-            int s0 = Com.Int(scope, "Start"), e1 = Com.Int(scope, "End");
+            int scopeStart = Com.Int(scope, "Start"), scopeEnd = Com.Int(scope, "End");
             foreach (var para in Paragraphs(scope))
             {
                 int start = Com.Int(para.Range, "Start");
-                string t0 = para.Text ?? "";
                 // The paragraph mark, cell-end mark and line feed are dropped so the replacement
                 // never deletes the paragraph break.
-                string t = t0.TrimEnd('\r', '\u0007', '\n');
-                int e = start + t.Length;
+                string text = (para.Text ?? "").TrimEnd('\r', '\u0007', '\n');
+                int end = start + text.Length;
                 // Only passages that overlap the selection are kept; a paragraph wholly outside it
                 // clips to an empty range and is skipped.
-                if (isSelection) { start = Math.Max(start, s0); e = Math.Min(e, e1); }
-                if (e <= start) continue;
-                object r = Com.Call(Doc, "Range", start, e);
-                string txt = Com.Str(r, "Text") ?? "";
-                if (txt.Trim().Length == 0) continue;   // images, page breaks, empty paragraphs
-                list.Add(new ParaRef { Range = r, Text = txt });
+                if (isSelection) { start = Math.Max(start, scopeStart); end = Math.Min(end, scopeEnd); }
+                if (end <= start) continue;
+                object r = Com.Call(Doc, "Range", start, end);
+                string clipped = Com.Str(r, "Text") ?? "";
+                if (clipped.Trim().Length == 0) continue;   // images, page breaks, empty paragraphs
+                list.Add(new ParaRef { Range = r, Text = clipped });
             }
             return list;
         }
