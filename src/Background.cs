@@ -14,7 +14,7 @@ internal class ProgressForm : Form
 
     public ProgressForm(string text)
     {
-        Text = "Xato.uz";
+        Text = Core.Brand;
         Font = Theme.Base;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;

@@ -14,7 +14,7 @@ namespace DraroLio
     /// yozuvi oʻrtasida oʻgirish.
     /// </summary>
     [ComVisible(true)]
-    [Guid("19831AB8-51DF-4053-ACF2-481D9F434DBF")]
+    [Guid(ClsId)]
     [ProgId("DraroLio.Connect")]
     [ClassInterface(ClassInterfaceType.AutoDispatch)]
     public class Connect : IDTExtensibility2, IRibbonExtensibility, ICustomTaskPaneConsumer
@@ -436,7 +436,7 @@ namespace DraroLio
                 // value read afterwards can only come from this CreateCTP call. ContentControl is
                 // the fallback.
                 SidePane.LastCreated = null;
-                object ctp = Com.Call(ctpFactory, "CreateCTP", "DraroLio.TaskPane", "Xato.uz", window);
+                object ctp = Com.Call(ctpFactory, "CreateCTP", SidePane.ProgIdName, Core.Brand, window);
                 SidePane pane = SidePane.LastCreated;
                 if (pane == null)
                 {

@@ -55,7 +55,7 @@ namespace DraroLio
                 // which Log.Error has already written.
                 MessageBox.Show(new WordWindow(),
                     L.T("Kutilmagan xato:") + " " + ex.Message + "\n\n" + L.T("Batafsil:") + " " + Log.PathName,
-                    "Xato.uz", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Brand, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -68,13 +68,13 @@ namespace DraroLio
 
         public static void Info(string text)
         {
-            MessageBox.Show(new WordWindow(), text, "Xato.uz",
+            MessageBox.Show(new WordWindow(), text, Brand,
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         public static bool Ask(string text)
         {
-            return MessageBox.Show(new WordWindow(), text, "Xato.uz",
+            return MessageBox.Show(new WordWindow(), text, Brand,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes;
         }
 
@@ -128,7 +128,7 @@ namespace DraroLio
                 Settings.Token = null;
                 refreshRibbon();
             }
-            MessageBox.Show(new WordWindow(), e.Message, "Xato.uz",
+            MessageBox.Show(new WordWindow(), e.Message, Brand,
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 

@@ -185,7 +185,7 @@ namespace DraroLio
 
         static bool IsBusyOrLocked(Exception e)
         {
-            var com = e as System.Runtime.InteropServices.COMException;
+            var com = e as COMException;
             // Only these two COM codes turn into the "finish editing" hint. Every other error is
             // rethrown to Core.Safe.
             return com != null && (com.ErrorCode == unchecked((int)0x800AC472)   // Excel is busy, e.g. a cell is being edited
@@ -384,7 +384,7 @@ namespace DraroLio
                 // Cleared first so that a stale view from an earlier window cannot be picked up if
                 // this creation doesn't set it.
                 SidePane.LastCreated = null;
-                object ctp = Com.Call(ctpFactory, "CreateCTP", "DraroLio.TaskPane", "Xato.uz", window);
+                object ctp = Com.Call(ctpFactory, "CreateCTP", SidePane.ProgIdName, Core.Brand, window);
                 // The view just made names itself in LastCreated; failing that, ask the pane for its ContentControl.
                 SidePane view = SidePane.LastCreated;
                 if (view == null)

@@ -7,15 +7,15 @@ namespace DraroLio;
 
 // PowerPoint COM add-in.
 [ComVisible(true)]
-[Guid("6DF06302-0DD1-484C-982F-2FECDAAEF5EE")]
+[Guid(ClsId)]
 [ProgId("DraroLio.PowerPointConnect")]
 [ClassInterface(ClassInterfaceType.AutoDispatch)]
 public class PowerPointConnect : Interop.IDTExtensibility2, Interop.IRibbonExtensibility,
     Interop.ICustomTaskPaneConsumer
 {
     /// <summary>
-    /// Must stay equal to the Guid attribute above, since registration code reads the CLSID from
-    /// this constant.
+    /// The Guid attribute above and the registration code both read the CLSID from this
+    /// constant.
     /// </summary>
     public const string ClsId = "6DF06302-0DD1-484C-982F-2FECDAAEF5EE";
     private OfficeAddin addin;

@@ -5,14 +5,13 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Drawing = System.Drawing;
-using Forms = System.Windows.Forms;
 
 namespace DraroLio;
 
 // The add-in's side pane: a list of errors from the last check.
 // Each card shows the error kind, a word-in-context snippet, and the
 // suggestions as separate buttons; clicking one replaces the error.
-[ComVisible(true), Guid("617B140D-8F93-4349-B8B0-A65A274F060D"),
+[ComVisible(true), Guid(ClsId),
  ProgId(ProgIdName), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public class SidePane : UserControl
 {
@@ -148,8 +147,7 @@ public class SidePane : UserControl
         // Runs only once per stale period; ShowErrors clears the flag.
         if (stale) return;
         stale = true;
-        SetStatus(L.T("Matn oʻzgardi: yangi xatolar matnda belgilangan. Ro" +
-            "ʻyxatni yangilash uchun «Imloni tekshirish»ni bosing."));
+        SetStatus(L.T("Matn oʻzgardi: yangi xatolar matnda belgilangan. Roʻyxatni yangilash uchun «Imloni tekshirish»ni bosing."));
     }
 
     internal void ShowErrors(List<ErrorItem> items, int words)

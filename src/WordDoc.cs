@@ -216,7 +216,7 @@ namespace DraroLio
             KeepSavedState(delegate
             {
                 using (NoTracking())
-                    ClearMarks((object)null);
+                    ClearMarks(null);
             });
         }
 
@@ -454,8 +454,7 @@ namespace DraroLio
         /// Converts every distinct word in the scope to the target alphabet and
         /// replaces the occurrences through Find/Replace, longest word first.
         /// </summary>
-        public int Transliterate(System.Func<IList<string>, System.Collections.Generic.List<string>> convert,
-                                 string target)
+        public int Transliterate(Func<IList<string>, List<string>> convert, string target)
         {
             bool isSel;
             object scope = Scope(out isSel);
