@@ -626,10 +626,10 @@ namespace DraroLio
                 st.Errors = errors.Take(MaxMarks).Where(e => !e.Done).ToList();
                 st.Pane.ShowErrors(st.Errors, words);
 
-                string accountWord = Core.AccountText(api);
+                string accountText = Core.AccountText(api);
                 if (deep && api.DeepLimit != null)
-                    accountWord = L.F("Chuqur: {0} / {1} soʻz", Math.Min(api.DeepUsed.Value, api.DeepLimit.Value), api.DeepLimit.Value) + "  •  " + accountWord;
-                st.Pane.SetAccount(accountWord);
+                    accountText = L.F("Chuqur: {0} / {1} soʻz", Math.Min(api.DeepUsed.Value, api.DeepLimit.Value), api.DeepLimit.Value) + "  •  " + accountText;
+                st.Pane.SetAccount(accountText);
             }
             finally
             {
